@@ -454,11 +454,11 @@ namespace CYVANO.Windows.Forms
 		private void listBox_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
 			int index = listBox.IndexFromPoint(e.X, e.Y);
-			// The editor opens only when the clicked line is the one recorded by
-			// listBox_SelectedIndexChanged. A first click selects a line, and a later click on the
-			// same line edits it.
+			// The editor opens only when the clicked line was selected before this click. A first
+			// click selects a line, and a later click on the same line edits it.
 			if (index >= 0 && index == previousSelectedIndex)
 				DisplayEditBox(index);
+			previousSelectedIndex = listBox.SelectedIndex;
 		}
 
 		private void listBox_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
@@ -491,6 +491,7 @@ namespace CYVANO.Windows.Forms
 					// One extra character of width serves as a margin. The tip shows only when the
 					// text plus that margin does not fit the list width.
 					int sw = (int) g.MeasureString(s + "X", listBox.Font).Width;
+					g.Dispose();
 					if (sw < listBox.Width)
 						s = null;
 				}
@@ -516,7 +517,10 @@ namespace CYVANO.Windows.Forms
 
 		private void listBox_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
-			previousSelectedIndex = listBox.SelectedIndex;
+			// A click changes the selection before listBox_MouseDown runs, so a change made while
+			// a mouse button is down is recorded there, after the check.
+			if (Control.MouseButtons == MouseButtons.None)
+				previousSelectedIndex = listBox.SelectedIndex;
 		}
 
 		// keynavigation of the textbox

@@ -110,6 +110,15 @@ namespace CYVANO.Windows.Forms.Tests
 		[Fact]
 		public void ASecondClickOnTheSelectedLineOpensTheEditorOverItsRow()
 		{
+			// .NET selects the clicked line, with the button down, before it raises MouseDown;
+			// Mono's own button state is set to show that order here.
+			FieldInfo buttons = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("MouseState", BindingFlags.NonPublic | BindingFlags.Static);
+			buttons.SetValue(null, MouseButtons.Left);
+			this.list.SelectedIndex = 0;
+			Mouse("OnMouseDown", Row(0));
+			buttons.SetValue(null, MouseButtons.None);
+			Assert.False(this.edit.TextBox.Visible);
+
 			Mouse("OnMouseDown", Row(1));
 			Mouse("OnMouseUp", Row(1));
 			Assert.Equal(1, this.list.SelectedIndex);
