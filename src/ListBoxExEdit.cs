@@ -89,7 +89,7 @@ namespace CYVANO.Windows.Forms
 					listBox.MouseDown -= new System.Windows.Forms.MouseEventHandler(this.listBox_MouseDown);
 					listBox.MouseMove -= new System.Windows.Forms.MouseEventHandler(this.listBox_MouseMove);
 					listBox.KeyDown -= new System.Windows.Forms.KeyEventHandler(this.listBox_KeyDown);
-					this.ListBox.SelectedIndexChanged -= new System.EventHandler(this.listBox_SelectedIndexChanged);
+					listBox.SelectedIndexChanged -= new System.EventHandler(this.listBox_SelectedIndexChanged);
 
 					// The editor controls are children of the list, so their bounds are list
 					// client coordinates.
@@ -102,7 +102,7 @@ namespace CYVANO.Windows.Forms
 					listBox.MouseDown += new MouseEventHandler(listBox_MouseDown);
 					listBox.MouseMove += new MouseEventHandler(listBox_MouseMove);
 					listBox.KeyDown += new KeyEventHandler(this.listBox_KeyDown);
-					this.ListBox.SelectedIndexChanged += new System.EventHandler(this.listBox_SelectedIndexChanged);
+					listBox.SelectedIndexChanged += new System.EventHandler(this.listBox_SelectedIndexChanged);
 
 					listBox.Controls.Add(textBox);
 					listBox.Controls.Add(button);
