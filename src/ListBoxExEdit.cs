@@ -592,12 +592,10 @@ namespace CYVANO.Windows.Forms
 				// dont hide the textbox if the button is displayed
 				if (button.Visible)
 				{
-					Rectangle r = button.Bounds;
-
 					// Clicking the button moves focus away from the text box. If the cursor is
 					// over the button, the editor stays open so button_Click can still read the
 					// index from the Tag.
-					if (r.Contains(listBox.PointToClient(System.Windows.Forms.Cursor.Position)))
+					if (button.Bounds.Contains(listBox.PointToClient(System.Windows.Forms.Cursor.Position)))
 						return;
 				}
 
